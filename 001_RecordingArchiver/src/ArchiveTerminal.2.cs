@@ -67,16 +67,16 @@ namespace RecordingArchiver
     /// Zeroes the displayed score and money before playback when the ticket may not pay that phase.
     /// </summary>
     [HarmonyPatch(typeof(UploadCompleteState), nameof(UploadCompleteState.PlayVideo))]
-    static class NativePaymentAmountsPatch { [HarmonyPrefix] static void Prefix(CameraRecording recording, ref int score, ref int money) { var archive = ArchiveTerminal.Instance; if (archive == null || !archive.RewardsReady && !archive.IsAlias(recording.videoHandle.id)) return; var ticket = TerminalPayments.Ticket(recording); if (!archive.CanReward(ticket, RewardPhase.QuotaScore)) score = 0; if (!archive.CanReward(ticket, RewardPhase.Wallet)) money = 0; } }
+    static class NativePaymentAmountsPatch { [HarmonyPrefix] static void Prefix(CameraRecording recording, ref int score, ref int money) { var archive = ArchiveTerminal.Instance; if (archive == null || !archive.RewardsReady && !archive.IsAlias(recording.videoHandle.id)) return; var ticket = TerminalPayments.Ticket(recording); if (!archive.CanReward(ticket, RewardPhase.Quota)) score = 0; if (!archive.CanReward(ticket, RewardPhase.Money)) money = 0; } }
     /// <summary>
     /// Only dollar amounts are rewritten, so other notification text passes through.
     /// </summary>
     [HarmonyPatch(typeof(UserInterface), nameof(UserInterface.ShowMoneyNotification))]
-    static class ActualPaymentNotificationPatch { [HarmonyPrefix] static void Prefix(ref string money) { if (TerminalPayments.Current != null && money != null && money.StartsWith("$", StringComparison.Ordinal) && ArchiveTerminal.Instance?.CanReward(TerminalPayments.Current, RewardPhase.Wallet) == false) money = "$0"; } }
+    static class ActualPaymentNotificationPatch { [HarmonyPrefix] static void Prefix(ref string money) { if (TerminalPayments.Current != null && money != null && money.StartsWith("$", StringComparison.Ordinal) && ArchiveTerminal.Instance?.CanReward(TerminalPayments.Current, RewardPhase.Money) == false) money = "$0"; } }
     [HarmonyPatch(typeof(RoomStatsHolder), nameof(RoomStatsHolder.AddQuota))]
-    static class NativeQuotaPaymentPatch { [HarmonyPrefix] static bool Prefix() => TerminalPayments.Apply(RewardPhase.QuotaScore); }
+    static class NativeQuotaPaymentPatch { [HarmonyPrefix] static bool Prefix() => TerminalPayments.Apply(RewardPhase.Quota); }
     [HarmonyPatch(typeof(RoomStatsHolder), nameof(RoomStatsHolder.AddMoney))]
-    static class NativeMoneyPaymentPatch { [HarmonyPrefix] static bool Prefix() => TerminalPayments.Apply(RewardPhase.Wallet); }
+    static class NativeMoneyPaymentPatch { [HarmonyPrefix] static bool Prefix() => TerminalPayments.Apply(RewardPhase.Money); }
     /// <summary>
     /// The reward receipt is attached to the same property update that sets money and quota, so
     /// both reach the room together.

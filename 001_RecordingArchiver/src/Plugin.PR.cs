@@ -17,6 +17,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace RecordingArchiver;
+using Player = Photon.Realtime.Player;
 
 internal static class GameEvidence
 {
