@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using ExitGames.Client.Photon;
-using Photon.Realtime;
+using Photon.Pun;
 using UnityEngine;
 
 namespace ExitGames.Client.Photon
@@ -54,6 +54,9 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
+    using Player = Photon.Realtime.Player;
+    using Room = Photon.Realtime.Room;
+
     public enum RpcTarget { All, Others, MasterClient, AllBuffered, AllViaServer }
     [AttributeUsage(AttributeTargets.Method)] public sealed class PunRPC : Attribute { }
     public struct PhotonMessageInfo { public Player Sender; }

@@ -6,7 +6,7 @@ namespace TMPro
     public sealed class TMP_FontAsset : Object { }
     public enum TextOverflowModes { Overflow, Ellipsis }
     public enum TextAlignmentOptions { Left, Center }
-    public class TMP_Text : UI.Graphic
+    public class TMP_Text : UnityEngine.UI.Graphic
     {
         public string text = "";
         public TMP_FontAsset font;

@@ -24,6 +24,7 @@ namespace UnityEngine
         public static void Destroy(Object target) { if (!(target is null)) Engine.Destroy(target); }
         public static void DontDestroyOnLoad(Object target) => ((target as GameObject) ?? ((Component)target).gameObject).transform.root.gameObject.persistent = true;
         public static T FindFirstObjectByType<T>() where T : Object => Engine.Live().SelectMany(g => g.components).OfType<T>().FirstOrDefault();
+        public static T[] FindObjectsByType<T>() where T : Object => Engine.Live().SelectMany(g => g.components).OfType<T>().ToArray();
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             var map = new Dictionary<Object, Object>();
@@ -39,7 +40,7 @@ namespace UnityEngine
         internal bool active = true, persistent;
         internal Scene owningScene;
         public int layer;
-        public Transform transform { get; }
+        public Transform transform { get; private set; }
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
         {
@@ -64,8 +65,19 @@ namespace UnityEngine
         }
         internal IEnumerable<MonoBehaviour> Behaviours(bool children) => (children ? GetComponentsInChildren<MonoBehaviour>(true) : components.OfType<MonoBehaviour>().ToArray());
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        /// <summary>UI components need a RectTransform; the engine swaps the plain one.</summary>
+        private void UseRectTransform()
+        {
+            var old = transform;
+            var rect = new RectTransform { gameObject = this, localPosition = old.localPosition, localRotation = old.localRotation, localScale = old.localScale };
+            rect.SetParent(old.parent);
+            foreach (var child in old.children.ToList()) child.SetParent(rect);
+            old.SetParent(null);
+            components[0] = transform = rect;
+        }
         public Component AddComponent(Type type)
         {
+            if (typeof(UI.Graphic).IsAssignableFrom(type) && !(transform is RectTransform)) UseRectTransform();
             var component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
             components.Add(component);
@@ -414,6 +426,13 @@ namespace UnityEngine
             Frame();
             Input.held.Clear();
         }
+        /// <summary>Quitting: OnApplicationQuit for every live component, then everything is destroyed.</summary>
+        public static void Quit()
+        {
+            foreach (var b in Live().SelectMany(o => o.components.OfType<MonoBehaviour>().ToList()).ToList()) Send(b, "OnApplicationQuit");
+            foreach (var o in Live().Where(o => o.transform.parent == null)) Destroy(o);
+            EndOfFrame();
+        }
         /// <summary>A scene load: objects not kept with DontDestroyOnLoad go with the old scene.</summary>
         public static void LoadScene(string name)
         {
@@ -470,17 +489,10 @@ namespace UnityEngine
         }
         internal static GameObject Clone(GameObject original, Transform parent, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(original.name) { layer = original.layer, active = original.active };
+            var copy = new GameObject(original.name, original.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes) { layer = original.layer, active = original.active };
             map[original] = copy; map[original.transform] = copy.transform;
-            if (original.transform is RectTransform)
-            {
-                copy.components.Clear();
-                var rect = (RectTransform)original.transform.Copy();
-                typeof(GameObject).GetField("<transform>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, rect);
-                rect.gameObject = copy; copy.components.Add(rect); map[original.transform] = rect;
-                typeof(Transform).GetField("<parent>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(rect, null);
-                rect.children.Clear();
-            }
+            if (original.transform is RectTransform from)
+                foreach (var field in typeof(RectTransform).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly)) field.SetValue(copy.transform, field.GetValue(from));
             copy.transform.localPosition = original.transform.localPosition; copy.transform.localScale = original.transform.localScale;
             copy.transform.SetParent(parent, false);
             foreach (var component in original.components.Skip(1))
