@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -20,6 +21,9 @@ internal sealed class GameFolder : IDisposable
     public string Retained => Path.Combine(Root, "Rec_RA");
     public string ConfigFile => Path.Combine(Root, "BepInEx", "config", "local.contentwarning.recordingarchiver.cfg");
 
+    /// <summary>Fast archiving settings, so a clip is copied within about two seconds.</summary>
+    public const string Fast = "[Processing]\nStabilitySeconds = 1\nScanIntervalSeconds = 1\n";
+
     public GameFolder(string config = "")
     {
         Output = Root + "-out";
@@ -28,11 +32,19 @@ internal sealed class GameFolder : IDisposable
     }
 
     /// <summary>Runs the README's start command with these typed commands and returns what it printed.</summary>
-    public string Run(params string[] commands)
+    public string Run(params string[] commands) => Run(true, commands);
+
+    public string Run(bool withOpener, params string[] commands)
     {
-        using var host = new HostProcess(this);
+        using var host = new HostProcess(this, withOpener);
         return host.Finish(commands);
     }
+
+    /// <summary>Archived copies below the output folder, as paths relative to it.</summary>
+    public string[] Archived(string pattern) => Directory.GetFiles(Output, pattern, SearchOption.AllDirectories)
+        .Select(f => Path.GetRelativePath(Output, f)).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+
+    public static string Hash(string path) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path)));
 
     public void Dispose()
     {
