@@ -159,7 +159,8 @@ public sealed class Host
                 break;
             case "upload":
                 var station = Object.FindFirstObjectByType<UploadVideoStation>();
-                if (station == null || !station.IsValid(player)) Console.WriteLine("no disc to upload here");
+                if (!GlobalInputHandler.CanTakeInput()) Console.WriteLine("the game takes no input now");
+                else if (station == null || !station.IsValid(player)) Console.WriteLine("no disc to upload here");
                 else station.Interact(player);
                 break;
             case "receive":

@@ -339,12 +339,15 @@ public sealed class UploadCompleteState
 {
     private readonly UploadCompleteUI ui;
     public UploadCompleteState(UploadCompleteUI ui) => this.ui = ui;
-    /// <summary>The recording plays on the TV; once it has played, the room is paid.</summary>
+    /// <summary>The recording plays on the TV; once it has played, the quota counts it and a moment later the money comes with its notification.</summary>
     public void PlayVideo(CameraRecording recording, int score, int money) => ui.PlayVideos(recording, score, () =>
     {
         SurfaceNetworkHandler.RoomStats.AddQuota(score);
-        SurfaceNetworkHandler.RoomStats.AddMoney(money);
-        MonoFunctions.DelayCall(() => UserInterface.ShowMoneyNotification("Revenue", "$" + money), 0.5f);
+        MonoFunctions.DelayCall(() =>
+        {
+            UserInterface.ShowMoneyNotification("Revenue", "$" + money);
+            SurfaceNetworkHandler.RoomStats.AddMoney(money);
+        }, 0.5f);
     });
 }
 
