@@ -367,7 +367,7 @@ namespace RecordingArchiver
                     ledger = new RewardLedger(next.Epoch);
                 }
             }
-            catch (Exception ex) when (ex is IOException or ArgumentException or SerializationException)
+            catch (Exception ex) when (ex is IOException or InvalidDataException or ArgumentException or SerializationException)
             {
                 status = "No se pudo validar la sincronización del terminal. No se prepararán discos.";
                 Plugin.Instance?.ReportTerminalError(ex);
@@ -455,7 +455,7 @@ namespace RecordingArchiver
                 FinishDisc();
                 ReconcileWorldTerminal();
             }
-            catch (Exception ex) when (ex is IOException or InvalidOperationException or ArgumentException or SerializationException)
+            catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException or ArgumentException or SerializationException)
             {
                 status = "No se pudo actualizar el terminal. Revisa el registro y pulsa Actualizar.";
                 Plugin.Instance?.ReportTerminalError(ex);
@@ -556,7 +556,7 @@ namespace RecordingArchiver
                     });
                     changed = true;
                 }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException or InvalidOperationException)
+                catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or OperationCanceledException or InvalidOperationException)
                 {
                     failedPreparations.Add(pair.Key);
                     status = "No se pudo preparar un clip; el disco no se entregará hasta que todos tengan los archivos.";

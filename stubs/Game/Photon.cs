@@ -88,6 +88,12 @@ namespace Photon.Pun
             Callbacks(c => c.OnPlayerEnteredRoom(player));
             return player;
         }
+        public static bool SetMasterClient(Player masterClientPlayer)
+        {
+            CurrentRoom.masterActor = masterClientPlayer.ActorNumber;
+            Callbacks(c => c.OnMasterClientSwitched(masterClientPlayer));
+            return true;
+        }
         internal static void Callbacks(Action<MonoBehaviourPunCallbacks> call)
         {
             foreach (var target in targets.ToArray())

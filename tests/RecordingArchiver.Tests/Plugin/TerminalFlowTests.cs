@@ -54,6 +54,20 @@ public sealed class TerminalFlowTests
     }
 
     [Fact]
+    public void ClipsFoundNowhereGiveNoDiscAndTheWaitEndsAfterAMinute()
+    {
+        using var game = new GameFolder();
+        using var host = new HostProcess(game);
+        host.Send("record 1", "wait 1.2", "status");
+        host.WaitFor("disc slot: ");           // the terminal has seen the clip
+        Directory.Delete(Path.Combine(game.Rec, Regex.Match(host.Output, "recorded 1 clip\\(s\\) in (\\S+)").Groups[1].Value), true);
+        var log = host.Finish(Script(OpenSequence, "click Preparar", "wait 1.5", "screen", "wait 60", "screen", "status"));
+        Assert.Contains("No se pudo preparar un clip; el disco no se entregará", log);
+        Assert.Contains("Preparación cancelada: faltan clips o confirmaciones de otros clientes.", log);
+        Assert.Contains("disc slot: empty", log);
+    }
+
+    [Fact]
     public void ConsoleStandsBesideTheStationOnlyOnTheSurface()
     {
         using var game = new GameFolder();
