@@ -71,18 +71,21 @@ public sealed class ArchivingTests
     public void GameDeletesAndOverwritesInRecAreRetainedWithTheirContextAndArchived()
     {
         using var game = new GameFolder(GameFolder.Fast);
+        var leftover = Path.Combine(game.Rec, System.Guid.NewGuid().ToString(), System.Guid.NewGuid().ToString());
+        Directory.CreateDirectory(leftover);
+        File.WriteAllBytes(Path.Combine(leftover, "output.webm"), new byte[] { 0x1A, 0x45, 0xDF, 0xA3, 7 });
         game.Run("record 2", "wait 3", "extract", "wait 3", "extract", "receive", "wait 3", "receive", "delete", "wait 3");
         var batches = Directory.GetFiles(game.Retained, "retention.json", SearchOption.AllDirectories).Select(File.ReadAllText).ToArray();
         string[] Originals(string name) => batches.Where(b => b.Contains(@"""OriginalRelativePath"":""" + name)).ToArray();
-        Assert.Single(Originals(".\""));                                  // quit
+        Assert.Equal(2, Originals(".\"").Length);                       // the game's start on an earlier run's Rec, and quit
         Assert.Contains(batches, b => Regex.IsMatch(b, @"""IsFile"":false,""OriginalRelativePath"":""[0-9a-f-]{36}"",")); // delete
         Assert.Contains(batches, b => b.Contains("fullRecording.webm\",\"SourceRoot") && b.Contains("\"IsFile\":true"));
         Assert.Contains(batches, b => b.Contains("videoList.txt\",\"SourceRoot"));
         Assert.Contains(batches, b => b.Contains("extracted.webm\",\"SourceRoot"));
         Assert.Contains(batches, b => b.Contains("output.webm\",\"SourceRoot"));
-        // Both versions of the received clip are archived; the two stitches hold the same bytes.
+        // The leftover and both versions of the received clip are archived; the two stitches hold the same bytes.
         Assert.Single(game.Archived("fullRecording.*.webm"));
-        Assert.Equal(4, game.Archived("output.*.webm").Length);
+        Assert.Equal(5, game.Archived("output.*.webm").Length);
     }
 
     [Fact]
