@@ -301,7 +301,7 @@ public sealed class ArchiveEngine : IDisposable
                 manifest.Context?.Validate();
                 data = ArchivePaths.Resolve(options.RetentionDirectory, Path.Combine(manifest.Id, "data"));
             }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Runtime.Serialization.SerializationException or ArgumentException)
+            catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or System.Runtime.Serialization.SerializationException or ArgumentException)
             {
                 reportError("Cannot read a retention manifest; source left untouched (" + error.GetType().Name + ").");
                 continue;

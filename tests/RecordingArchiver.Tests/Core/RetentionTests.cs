@@ -40,6 +40,22 @@ public sealed class RetentionTests
     }
 
     [Fact]
+    public void BatchOfAnotherIdIsReportedAndSkipped()
+    {
+        using CoreFixture f = new();
+        f.Clip(Path.Combine(Video, Clip, "output.webm"));
+        string batch = Path.Combine(f.Retained, "0123456789abcdef");
+        Directory.CreateDirectory(batch);
+        JsonStore.Write(Path.Combine(batch, "retention.json"), new RetainedBatch { Id = "fedcba9876543210", SourceRoot = f.Rec, OriginalRelativePath = Video });
+        string reported = "";
+        using ArchiveEngine engine = new(f.Options(), message => reported += message);
+        engine.Scan(CoreFixture.Later);
+        engine.Scan(CoreFixture.Later.AddMinutes(1));
+        Assert.StartsWith("Cannot read a retention manifest", reported);
+        Assert.Single(Assert.Single(engine.State.Recordings).Files);
+    }
+
+    [Fact]
     public void OverwrittenFileIsRetainedBeforeTheCopy()
     {
         using CoreFixture f = new();
