@@ -159,7 +159,7 @@ public sealed class Host
                 break;
             case "upload":
                 var station = Object.FindFirstObjectByType<UploadVideoStation>();
-                if (!GlobalInputHandler.CanTakeInput()) Console.WriteLine("the game takes no input now");
+                if (!TakesInput()) Console.WriteLine("the game takes no input now");
                 else if (station == null || !station.IsValid(player)) Console.WriteLine("no disc to upload here");
                 else station.Interact(player);
                 break;
@@ -202,7 +202,7 @@ public sealed class Host
     private void Goto(string where)
     {
         var station = Object.FindFirstObjectByType<UploadVideoStation>();
-        var console = Object.FindObjectsByType<Interactable>().FirstOrDefault(i => i.gameObject.name == "RecordingArchiver Console");
+        var console = ArchiveConsole();
         Vector3? target = where switch
         {
             "station" when station != null => station.transform.position + new Vector3(0f, -0.7f, 2f),
@@ -214,18 +214,24 @@ public sealed class Host
         player.transform.position = target.Value;
     }
 
+    /// <summary>The plugin's console is an interactable like the game's own; the host knows it by name.</summary>
+    private static Interactable ArchiveConsole() => Object.FindObjectsByType<Interactable>().FirstOrDefault(i => i.gameObject.name == "RecordingArchiver Console");
+
+    /// <summary>The game's interaction and movement ask both before acting.</summary>
+    private bool TakesInput() => GlobalInputHandler.CanTakeInput() && !player.HasLockedInput();
+
     private void Interact(string what)
     {
         Interactable target = what switch
         {
             "station" => Object.FindFirstObjectByType<UploadVideoStation>(),
-            "console" => Object.FindObjectsByType<Interactable>().FirstOrDefault(i => i.gameObject.name == "RecordingArchiver Console"),
+            "console" => ArchiveConsole(),
             "replay" => Object.FindFirstObjectByType<ReplayVideoInteractable>(),
             _ => null
         };
         if (target == null) { Console.WriteLine("nothing to interact with: " + what); return; }
         Console.WriteLine("hover: " + target.hoverText);
-        if (!GlobalInputHandler.CanTakeInput() || player.HasLockedInput()) Console.WriteLine("the game takes no input now");
+        if (!TakesInput()) Console.WriteLine("the game takes no input now");
         else if (!target.IsValid(player)) Console.WriteLine("cannot interact now");
         else target.Interact(player);
     }

@@ -59,8 +59,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T>
     {
         public T Value { get; set; }
-        internal string Description = "";
-        internal T DefaultValue;
     }
 
     /// <summary>
@@ -90,7 +88,7 @@ namespace BepInEx.Configuration
         }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T> { Value = defaultValue, DefaultValue = defaultValue, Description = description };
+            var entry = new ConfigEntry<T> { Value = defaultValue };
             if (read.TryGetValue((section, key), out var text))
             {
                 try { entry.Value = (T)Parse(typeof(T), text); }

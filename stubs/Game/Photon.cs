@@ -25,7 +25,6 @@ namespace Photon.Realtime
         public bool IsLocal { get; }
         public Hashtable CustomProperties { get; } = new Hashtable();
         public Player(int actorNumber, string nickName, bool isLocal) { ActorNumber = actorNumber; NickName = nickName; IsLocal = isLocal; }
-        public bool IsMasterClient => PhotonNetwork.MasterClient == this;
         public bool SetCustomProperties(Hashtable propertiesToSet)
         {
             foreach (var pair in propertiesToSet) CustomProperties[pair.Key] = pair.Value;
@@ -105,7 +104,6 @@ namespace Photon.Pun
 
     public sealed class PhotonView : MonoBehaviour
     {
-        public int ViewID;
         public Player Owner { get; set; }
         public bool IsMine => Owner == null || Owner.IsLocal;
         public void RefreshRpcMonoBehaviourCache() { }

@@ -58,12 +58,11 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (active == value) return;
-            var before = Behaviours(true).Where(b => b.isActiveAndEnabled).ToList();
+            var before = GetComponentsInChildren<MonoBehaviour>(true).Where(b => b.isActiveAndEnabled).ToList();
             active = value;
-            if (value) foreach (var b in Behaviours(true).Where(b => b.gameObject.activeInHierarchy && (b.enabled || !b.awoken))) b.Enable();
+            if (value) foreach (var b in GetComponentsInChildren<MonoBehaviour>(true).Where(b => b.gameObject.activeInHierarchy && (b.enabled || !b.awoken))) b.Enable();
             else foreach (var b in before) Engine.Send(b, "OnDisable");
         }
-        internal IEnumerable<MonoBehaviour> Behaviours(bool children) => (children ? GetComponentsInChildren<MonoBehaviour>(true) : components.OfType<MonoBehaviour>().ToArray());
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         /// <summary>UI components need a RectTransform; the engine swaps the plain one.</summary>
         private void UseRectTransform()
@@ -81,7 +80,6 @@ namespace UnityEngine
             var component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
             components.Add(component);
-            if (component is Collider collider) collider.Default();
             // As in the engine, Awake and OnEnable wait until the object is active.
             if (component is MonoBehaviour behaviour && behaviour.gameObject.activeInHierarchy) behaviour.Enable();
             return component;
@@ -132,7 +130,7 @@ namespace UnityEngine
         }
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            var coroutine = new Coroutine { owner = this };
+            var coroutine = new Coroutine();
             coroutine.stack.Push(routine);
             coroutines.Add(coroutine);
             return coroutine;
@@ -141,7 +139,6 @@ namespace UnityEngine
     }
     public sealed class Coroutine
     {
-        internal MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
         internal float resumeAt;
@@ -328,7 +325,6 @@ namespace UnityEngine
         public bool enabled = true;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Vector3 center, size = Vector3.one;
-        internal virtual void Default() { }
         internal Bounds bounds => new Bounds(transform.position + Vector3.Scale(center, transform.localScale), Vector3.Scale(size, transform.localScale));
     }
     public sealed class BoxCollider : Collider { }
@@ -501,7 +497,7 @@ namespace UnityEngine
                 if (clone is MonoBehaviour b) { b.started = false; b.awoken = false; typeof(MonoBehaviour).GetField("coroutines", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(b, new List<Coroutine>()); }
             }
             foreach (var child in original.transform.children.ToList()) Clone(child.gameObject, copy.transform, map);
-            if (parent == null || copy.activeInHierarchy) foreach (var b in copy.GetComponents<MonoBehaviour>()) if (copy.activeInHierarchy) b.Enable();
+            if (copy.activeInHierarchy) foreach (var b in copy.GetComponents<MonoBehaviour>()) b.Enable();
             return copy;
         }
         internal static void Remap(Component component, Dictionary<Object, Object> map)

@@ -95,8 +95,7 @@ public sealed class ArchivingTests
         using var host = new HostProcess(game);
         host.Send("record 1");
         host.WaitFor("recorded 1 clip(s) in ");
-        var video = Regex.Match(host.Output, "recorded 1 clip\\(s\\) in (\\S+)").Groups[1].Value;
-        Directory.CreateDirectory(Path.Combine(game.Rec, video, "extracted.webm"));
+        Directory.CreateDirectory(Path.Combine(game.Rec, host.RecordedVideo, "extracted.webm"));
         var log = host.Finish("extract", "wait 0.5", "status");
         Assert.Contains("Extraction stopped (IOException)", log);
         Assert.Contains("[Game] extraction failed", log);

@@ -75,6 +75,9 @@ internal sealed class HostProcess : IDisposable
 
     public string Output { get { lock (output) return output.ToString(); } }
 
+    /// <summary>The recording that the host's last `record` reported.</summary>
+    public string RecordedVideo => System.Text.RegularExpressions.Regex.Match(Output, "recorded \\d+ clip\\(s\\) in (\\S+)").Groups[1].Value;
+
     public void WaitFor(string text)
     {
         for (var i = 0; i < 600 && !Output.Contains(text); i++) Thread.Sleep(50);

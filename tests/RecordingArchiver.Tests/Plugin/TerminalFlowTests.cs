@@ -60,7 +60,7 @@ public sealed class TerminalFlowTests
         using var host = new HostProcess(game);
         host.Send("record 1", "wait 1.2", "status");
         host.WaitFor("disc slot: ");           // the terminal has seen the clip
-        Directory.Delete(Path.Combine(game.Rec, Regex.Match(host.Output, "recorded 1 clip\\(s\\) in (\\S+)").Groups[1].Value), true);
+        Directory.Delete(Path.Combine(game.Rec, host.RecordedVideo), true);
         var log = host.Finish(Script(OpenSequence, "click Preparar", "wait 1.5", "screen", "wait 60", "screen", "status"));
         Assert.Contains("No se pudo preparar un clip; el disco no se entregará", log);
         Assert.Contains("Preparación cancelada: faltan clips o confirmaciones de otros clientes.", log);
@@ -121,7 +121,7 @@ public sealed class TerminalFlowTests
         using var host = new HostProcess(game);
         host.Send("record 1");
         host.WaitFor("recorded 1 clip(s) in ");
-        Directory.CreateDirectory(Path.Combine(game.Rec, Regex.Match(host.Output, "recorded 1 clip\\(s\\) in (\\S+)").Groups[1].Value, "extracted.webm"));
+        Directory.CreateDirectory(Path.Combine(game.Rec, host.RecordedVideo, "extracted.webm"));
         var log = host.Finish(Script("extract", "wait 0.5", "upload", "wait 1", "wait 0.2", Prepare(), "upload", "wait 4.5", "status"));
         Assert.Contains("[Game] TV plays lost footage", log);
         Assert.Contains("Revenue $100", log);
