@@ -132,9 +132,9 @@ namespace RecordingArchiver {
 
         [HarmonyPostfix]
         private static void Postfix(string outputDirectory, bool __result, ArchiveContext __state) {
-            // The new file's source is recorded only when the prefix handled this path and
-            // preserved successfully.
-            if (__state != null)
+            // The new file's source is recorded only when the prefix handled this path, preserved
+            // successfully and the stitch wrote the file.
+            if (__state != null && __result)
                 Plugin.Instance?.RememberSource(Path.Combine(outputDirectory, "fullRecording.webm"), __state);
         }
     }

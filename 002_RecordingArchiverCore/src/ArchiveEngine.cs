@@ -444,36 +444,47 @@ public sealed class ArchiveEngine : IDisposable
         string journalPath = partial + ".ra-journal";
         JsonStore.Write(journalPath, journal);
         string hash;
-        // Snapshots open the source with FileShare.ReadWrite so a file still being written can be
-        // read. Stable copies use FileShare.Read and fail if a writer still holds the file.
-        using (FileStream input = new(source, FileMode.Open, FileAccess.Read, snapshot ? FileShare.ReadWrite : FileShare.Read, 128 * 1024, FileOptions.SequentialScan))
-        using (FileStream output = new(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, FileOptions.SequentialScan))
-        using (SHA256 hasher = SHA256.Create())
+        try
         {
-            byte[] buffer = new byte[128 * 1024];
-            long remaining = length;
-            while (remaining > 0)
+            // Snapshots open the source with FileShare.ReadWrite so a file still being written can be
+            // read. Stable copies use FileShare.Read and fail if a writer still holds the file.
+            using (FileStream input = new(source, FileMode.Open, FileAccess.Read, snapshot ? FileShare.ReadWrite : FileShare.Read, 128 * 1024, FileOptions.SequentialScan))
+            using (FileStream output = new(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, FileOptions.SequentialScan))
+            using (SHA256 hasher = SHA256.Create())
             {
-                cancellation.ThrowIfCancellationRequested();
-                // The read stops at the length measured during the scan, so bytes appended later
-                // are not copied. A source shorter than that length fails instead.
-                int read = input.Read(buffer, 0, (int)Math.Min(buffer.Length, remaining));
-                if (read == 0) throw new IOException("Source shortened during copy.");
-                output.Write(buffer, 0, read);
-                hasher.TransformBlock(buffer, 0, read, null, 0);
-                remaining -= read;
+                byte[] buffer = new byte[128 * 1024];
+                long remaining = length;
+                while (remaining > 0)
+                {
+                    cancellation.ThrowIfCancellationRequested();
+                    // The read stops at the length measured during the scan, so bytes appended later
+                    // are not copied. A source shorter than that length fails instead.
+                    int read = input.Read(buffer, 0, (int)Math.Min(buffer.Length, remaining));
+                    if (read == 0) throw new IOException("Source shortened during copy.");
+                    output.Write(buffer, 0, read);
+                    hasher.TransformBlock(buffer, 0, read, null, 0);
+                    remaining -= read;
+                }
+                hasher.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
+                hash = ArchivePaths.Hex(hasher.Hash!);
+                output.Flush(true);
+                FileInfo current = new(source);
+                // A non-snapshot copy must see the source unchanged after the copy; any change aborts
+                // it. A snapshot deliberately allows concurrent writes and keeps whatever was read.
+                if (!snapshot && (current.Length != length || current.LastWriteTimeUtc.Ticks != writeTicks)) throw new IOException("Source changed during copy.");
             }
-            hasher.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
-            hash = ArchivePaths.Hex(hasher.Hash!);
-            output.Flush(true);
-            FileInfo current = new(source);
-            // A non-snapshot copy must see the source unchanged after the copy; any change aborts
-            // it. A snapshot deliberately allows concurrent writes and keeps whatever was read.
-            if (!snapshot && (current.Length != length || current.LastWriteTimeUtc.Ticks != writeTicks)) throw new IOException("Source changed during copy.");
+            // Re-read the partial from disk and compare it with the hash taken while streaming. This
+            // checks what the file system actually stored, not just what was written.
+            if (new FileInfo(partial).Length != length || HashFile(partial) != hash) throw new IOException("Archive verification failed.");
         }
-        // Re-read the partial from disk and compare it with the hash taken while streaming. This
-        // checks what the file system actually stored, not just what was written.
-        if (new FileInfo(partial).Length != length || HashFile(partial) != hash) throw new IOException("Archive verification failed.");
+        catch
+        {
+            // A copy that failed or was cancelled leaves neither its partial nor its unverified
+            // journal behind, so each retry does not add another.
+            File.Delete(partial);
+            File.Delete(journalPath);
+            throw;
+        }
         string safeBase = ArchivePaths.SafeName(Path.GetFileNameWithoutExtension(parts[^1]));
         if (safeBase.Length > 24) safeBase = safeBase[..24];
         string ext = ArchivePaths.SafeName(Path.GetExtension(parts[^1])); if (Path.GetExtension(parts[^1]).Length == 0) ext = "";

@@ -143,6 +143,7 @@ namespace RecordingArchiver.Core {
             // The temporary name sits beside the target, so the final File.Move stays within one
             // directory.
             var temp=Path.Combine(Path.GetDirectoryName(target),".p"+Guid.NewGuid().ToString("N").Substring(0,8));var before=File.GetLastWriteTimeUtc(source).Ticks;string sourceHash;
+            try{
             using(var input=new FileStream(source,FileMode.Open,FileAccess.Read,FileShare.Read,1<<17,FileOptions.SequentialScan))using(var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None,1<<17))using(var hash=SHA256.Create()){
                 var buffer=new byte[1<<17];if(input.Read(buffer,0,4)!=4||buffer[0]!=0x1A||buffer[1]!=0x45||buffer[2]!=0xDF||buffer[3]!=0xA3)throw new InvalidDataException("Clip has no WebM/EBML header.");input.Position=0;long copied=0;int n;
                 // Reading past the expected length aborts the copy at once instead of copying a
@@ -156,6 +157,8 @@ namespace RecordingArchiver.Core {
             // If another preparation already produced the target, it is accepted only when its
             // bytes are identical. The new copy is then discarded.
             if(File.Exists(target)){if(Hash(target)!=sourceHash)throw new IOException("Playback target already exists with different bytes.");File.Delete(temp);}else File.Move(temp,target);
+            // A failed or cancelled preparation leaves no temporary file behind in the playback folder.
+            }catch{File.Delete(temp);throw;}
         }
         static string Hash(string path){using var file=File.OpenRead(path);using var hash=SHA256.Create();return ArchivePaths.Hex(hash.ComputeHash(file));}
     }

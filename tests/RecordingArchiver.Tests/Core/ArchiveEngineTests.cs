@@ -74,6 +74,20 @@ public sealed class ArchiveEngineTests
         Assert.Equal(["byte-verified-media-unverified", "incomplete-snapshot-media-unverified"], recording.Files.Select(x => x.Status).OrderBy(x => x));
     }
 
+    [Fact]
+    public void FailedCopyLeavesNoPartialOrJournalBehind()
+    {
+        using CoreFixture f = new();
+        string full = f.Clip(Path.Combine(Video, "fullRecording.webm"));
+        List<string> errors = [];
+        using ArchiveEngine engine = new(f.Options(), errors.Add);
+        // A writer still holds the file, so each stable copy fails when it opens the source.
+        using (new FileStream(full, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            for (int minute = 0; minute < 3; minute++) engine.Scan(CoreFixture.Later.AddMinutes(minute));
+        Assert.Equal(2, errors.Count);
+        Assert.Empty(Directory.GetFiles(f.Output, ".ra-*", SearchOption.AllDirectories));
+    }
+
     [Theory]
     [InlineData(true, true)]
     [InlineData(true, false)]
