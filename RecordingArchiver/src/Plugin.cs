@@ -448,8 +448,8 @@ public sealed class Plugin : BaseUnityPlugin
                     // Source contexts are pushed before pending evidence is observed, so the scan
                     // files each source under the session it was pinned to.
                     if (retention != null) engine.SetSourceContexts(retention.SnapshotContexts());
-                    foreach (string video in pending.Keys.ToArray())
-                        if (pending.TryRemove(video, out ClipEvidence evidence)) engine.Observe(evidence);
+                    foreach (string key in pending.Keys.ToArray())
+                        if (pending.TryRemove(key, out ClipEvidence evidence)) engine.Observe(evidence);
                     engine.Scan(DateTime.UtcNow, token);
                     if (debug)
                     {

@@ -55,8 +55,8 @@ namespace RecordingArchiver
                     // A clip is stored only once its content buffer and an output file of at least
                     // 4 bytes exist; otherwise it is retried on a later capture.
                     if (!clip.TryGetContentBuffer(ref content)) continue;
-                    var out2 = Path.Combine(clip.GetClipDirectory(), "output.webm"); if (!File.Exists(out2)) continue;
-                    var info = new FileInfo(out2); if (info.Length < 4) continue;
+                    var output = Path.Combine(clip.GetClipDirectory(), "output.webm"); if (!File.Exists(output)) continue;
+                    var info = new FileInfo(output); if (info.Length < 4) continue;
                     var owned = new Clip(clip.clipID, false, clip.ownerID, recording) { isRecording = false, encoded = true, hasBeenRecieved = true, m_timeStarted = clip.m_timeStarted, m_timeEnded = clip.m_timeEnded };
                     // Copies the buffer with unchanged times so the snapshot no longer depends on
                     // the disposed original.
