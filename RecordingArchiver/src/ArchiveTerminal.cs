@@ -172,16 +172,14 @@ namespace RecordingArchiver
 
         internal DiscDefinition Definition(Guid id)
         {
-            PreparedAlias alias;
-            return aliases.TryGetValue(id, out alias)
+            return aliases.TryGetValue(id, out var alias)
                 ? alias.Disc
                 : roomState?.Discs.FirstOrDefault(d => Guid.Parse(d.AliasId) == id);
         }
 
         internal string AliasDirectory(Guid id)
         {
-            PreparedAlias alias;
-            return aliases.TryGetValue(id, out alias) ? alias.Directory : null;
+            return aliases.TryGetValue(id, out var alias) ? alias.Directory : null;
         }
 
         /// <summary>
@@ -472,8 +470,7 @@ namespace RecordingArchiver
             foreach (var disc in roomState.Discs)
             {
                 var id = Guid.Parse(disc.AliasId);
-                PreparedAlias alias;
-                if (aliases.TryGetValue(id, out alias))
+                if (aliases.TryGetValue(id, out var alias))
                 {
                     // Registration is restored if the game's recording table dropped the alias
                     // handle.
@@ -787,10 +784,10 @@ namespace RecordingArchiver
                         ? $"{Plugin.ShortcutLabel(Plugin.Instance.PauseKey)} · {(television.Paused ? "Reanudar" : "Pausar")}   {Plugin.ShortcutLabel(Plugin.Instance.FinishKey)} · Terminar   Interactuar · Terminar\n{Plugin.ShortcutLabel(Plugin.Instance.TerminalKey)} · Archivo de grabaciones"
                         : $"El anfitrión controla la reproducción · {Plugin.ShortcutLabel(Plugin.Instance.TerminalKey)} Archivo"
                 : $"{Plugin.ShortcutLabel(Plugin.Instance.TerminalKey)} · Archivo de grabaciones";
-            hint.text += " · v1.6.2";
+            hint.text += " · v" + Plugin.Version;
             // True only on the first frame after opening. Focus then goes to the close button and
             // the details are redrawn.
-            var closeThisFrame = isOpen && !panel.activeSelf;
+            var openedThisFrame = isOpen && !panel.activeSelf;
             panel.SetActive(isOpen);
             if (!isOpen) return;
             Cursor.visible = true;
@@ -802,7 +799,7 @@ namespace RecordingArchiver
                 ownedEventSystem = new GameObject("RecordingArchiver EventSystem", typeof(EventSystem), typeof(StandaloneInputModule));
                 DontDestroyOnLoad(ownedEventSystem);
             }
-            if (closeThisFrame)
+            if (openedThisFrame)
             {
                 renderedDetails = "";
                 closeButton.Select();
