@@ -165,14 +165,14 @@ public sealed class ArchiveEngine : IDisposable
         foreach (SourceFile source in this.EnumerateSources())
         {
             cancellation.ThrowIfCancellationRequested();
-            string file = source.Path; string relative = source.Relative; string key = file; present.Add(key);
+            string file = source.Path; string relative = source.Relative; present.Add(file);
             try
             {
                 ArchivePaths.RejectLinks(source.Root, file);
                 ArchivePaths.Resolve(options.SourceDirectory, relative);
                 FileInfo info = new(file); long length = info.Length; long writeTicks = info.LastWriteTimeUtc.Ticks;
-                if (!observations.TryGetValue(key, out Observation? observation))
-                    observations.Add(key, observation = new Observation { Length = length, WriteTicks = writeTicks, StableSince = utcNow, FirstSeen = utcNow });
+                if (!observations.TryGetValue(file, out Observation? observation))
+                    observations.Add(file, observation = new Observation { Length = length, WriteTicks = writeTicks, StableSince = utcNow, FirstSeen = utcNow });
                 // Any change in size or write time restarts the stability clock and clears the
                 // retry backoff.
                 if (observation.Length != length || observation.WriteTicks != writeTicks)
@@ -212,7 +212,7 @@ public sealed class ArchiveEngine : IDisposable
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
             {
-                if (observations.TryGetValue(key, out var retry))
+                if (observations.TryGetValue(file, out var retry))
                 {
                     retry.Failures++;
                     // Backoff is 2, 4, 8, 16 then 32 seconds for failures 1 to 5, and 300 seconds
@@ -546,49 +546,47 @@ public sealed class ArchiveEngine : IDisposable
             p.EndsWith(".partial.ra-journal", StringComparison.Ordinal)))
         {
             ArchivePaths.RejectLinks(options.OutputDirectory, journalPath);
+            CopyJournal journal = JsonStore.Read<CopyJournal>(journalPath);
+            // A journal not yet byte-verified records a copy that never finished. It is left
+            // alone, and its partial is never promoted.
+            if (!journal.ByteVerified) continue;
+            if (!recordings.TryGetValue(journal.RecordingId, out RecordingMetadata? recording) ||
+                journal.File == null) throw new InvalidDataException("Copy journal has no known recording.");
+            ArchivedFile entry = journal.File;
+            string destination = ArchivePaths.Resolve(options.OutputDirectory, entry.Destination);
+            string recordingRoot = ArchivePaths.Resolve(options.OutputDirectory, recording.RelativeDirectory);
+            ArchivePaths.Resolve(options.SourceDirectory, entry.SourceRelativePath);
+            // The journal destination must lie inside its recording's directory, and the hash
+            // must be 64 characters of SHA-256 hex. Any other journal is treated as corrupt.
+            if (!ArchivePaths.Contains(recordingRoot, destination) || entry.Length < 0 || entry.Sha256.Length != 64)
+                throw new InvalidDataException("Invalid copy journal.");
+            string partial = journalPath[..^".ra-journal".Length];
+            if (!File.Exists(destination))
             {
-                CopyJournal journal = JsonStore.Read<CopyJournal>(journalPath);
-                // A journal not yet byte-verified records a copy that never finished. It is left
-                // alone, and its partial is never promoted.
-                if (!journal.ByteVerified) continue;
-                if (!recordings.TryGetValue(journal.RecordingId, out RecordingMetadata? recording) ||
-                    journal.File == null) throw new InvalidDataException("Copy journal has no known recording.");
-                ArchivedFile entry = journal.File;
-                string destination = ArchivePaths.Resolve(options.OutputDirectory, entry.Destination);
-                string recordingRoot = ArchivePaths.Resolve(options.OutputDirectory, recording.RelativeDirectory);
-                ArchivePaths.Resolve(options.SourceDirectory, entry.SourceRelativePath);
-                // The journal destination must lie inside its recording's directory, and the hash
-                // must be 64 characters of SHA-256 hex. Any other journal is treated as corrupt.
-                if (!ArchivePaths.Contains(recordingRoot, destination) || entry.Length < 0 || entry.Sha256.Length != 64)
-                    throw new InvalidDataException("Invalid copy journal.");
-                string partial = journalPath[..^".ra-journal".Length];
-                if (!File.Exists(destination))
+                ArchivePaths.RejectLinks(options.OutputDirectory, partial);
+                // The partial is promoted only if its length and hash still match the journal.
+                // Otherwise both files are kept for manual recovery.
+                if (!File.Exists(partial) || new FileInfo(partial).Length != entry.Length || HashFile(partial) != entry.Sha256)
                 {
-                    ArchivePaths.RejectLinks(options.OutputDirectory, partial);
-                    // The partial is promoted only if its length and hash still match the journal.
-                    // Otherwise both files are kept for manual recovery.
-                    if (!File.Exists(partial) || new FileInfo(partial).Length != entry.Length || HashFile(partial) != entry.Sha256)
-                    {
-                        reportError("Interrupted copy could not be verified; partial and journal retained for recovery.");
-                        continue;
-                    }
-                    File.Move(partial, destination);
+                    reportError("Interrupted copy could not be verified; partial and journal retained for recovery.");
+                    continue;
                 }
-                // An existing destination is never overwritten. If it differs from the journal,
-                // the journal is kept and the entry is not recorded.
-                if (new FileInfo(destination).Length != entry.Length || HashFile(destination) != entry.Sha256)
-                {
-                    reportError("Interrupted copy destination differs; retained without overwriting."); continue;
-                }
-                recording.Files.RemoveAll(f => f.SourceRelativePath == entry.SourceRelativePath && f.Destination == entry.Destination);
-                recording.Files.Add(entry);
-                if (entry.Kind == "full")
-                    recording.FullRecordingStatus = entry.Status.StartsWith("incomplete", StringComparison.Ordinal)
-                        ? "incomplete-snapshot" : "original-copied-media-unverified";
-                this.changedRecordings.Add(recording);
-                this.completedJournals.Add(journalPath);
-                this.dirty = true;
+                File.Move(partial, destination);
             }
+            // An existing destination is never overwritten. If it differs from the journal,
+            // the journal is kept and the entry is not recorded.
+            if (new FileInfo(destination).Length != entry.Length || HashFile(destination) != entry.Sha256)
+            {
+                reportError("Interrupted copy destination differs; retained without overwriting."); continue;
+            }
+            recording.Files.RemoveAll(f => f.SourceRelativePath == entry.SourceRelativePath && f.Destination == entry.Destination);
+            recording.Files.Add(entry);
+            if (entry.Kind == "full")
+                recording.FullRecordingStatus = entry.Status.StartsWith("incomplete", StringComparison.Ordinal)
+                    ? "incomplete-snapshot" : "original-copied-media-unverified";
+            this.changedRecordings.Add(recording);
+            this.completedJournals.Add(journalPath);
+            this.dirty = true;
         }
     }
 
